@@ -68,16 +68,20 @@ internal static class EventBuilder
 
     public static TalnenixEvent FromMessage(string message, string? level, string? release, bool manual, CaptureOptions? options)
     {
+        var evt = NewEvent(NormalizeLevel(level), release, manual, options);
+        evt.Message = message;
+        return evt;
+    }
+
+    internal static string NormalizeLevel(string? level)
+    {
         // Null level means "info"; matching ignores case and surrounding space, so " WARN "
         // becomes "warning".
         var normalized = (level ?? "info").Trim().ToLowerInvariant();
         normalized = normalized switch { "warn" => "warning", "critical" => "fatal", "err" => "error", _ => normalized };
         // Unknown levels such as "trace" fall back to "info" instead of being rejected.
         if (Array.IndexOf(Levels, normalized) < 0) normalized = "info";
-
-        var evt = NewEvent(normalized, release, manual, options);
-        evt.Message = message;
-        return evt;
+        return normalized;
     }
 
     private static TalnenixEvent NewEvent(string level, string? release, bool manual, CaptureOptions? options)
