@@ -25,8 +25,8 @@ public static class ServiceCollectionExtensions
     /// <code>
     /// builder.Services.AddTalnenixMonitor(options =>
     /// {
-    ///     options.Dsn = "https://public-key@talnenix.example/9";
-    ///     options.Environment = "production";
+    ///     options.Endpoint = "https://talnenix.example";
+    ///     options.Key = "public-key";
     ///     options.Release = "cookbook-api@1.4.2";
     /// });
     /// </code>
@@ -51,7 +51,7 @@ public static class ServiceCollectionExtensions
     /// builder.Services.AddTalnenixMonitor(builder.Configuration);
     ///
     /// // appsettings.json:
-    /// //   "TalnenixMonitor": { "Dsn": "https://public-key@talnenix.example/9", "Environment": "production" }
+    /// //   "TalnenixMonitor": { "Endpoint": "https://talnenix.example", "Key": "public-key" }
     /// </code>
     /// </example>
     public static IServiceCollection AddTalnenixMonitor(
