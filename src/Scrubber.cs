@@ -93,17 +93,17 @@ namespace TALNENIX.Monitor
                 frame.Module = ScrubClip(frame.Module, MaxSourceLine);
                 frame.File = ScrubClip(frame.File, 1000);
                 frame.ContextLine = ScrubClip(frame.ContextLine, MaxSourceLine);
-                frame.PreContext = ScrubLines(frame.PreContext);
+                frame.PreContext = ScrubLines(frame.PreContext, keepLast: true);
                 frame.PostContext = ScrubLines(frame.PostContext);
             }
         }
 
-        private static List<string>? ScrubLines(List<string>? lines)
+        private static List<string>? ScrubLines(List<string>? lines, bool keepLast = false)
         {
             if (lines is null) return null;
 
             var scrubbed = new List<string>(Math.Min(lines.Count, 5));
-            foreach (var line in lines.Take(5))
+            foreach (var line in keepLast ? lines.TakeLast(5) : lines.Take(5))
                 scrubbed.Add(ScrubClip(line, MaxSourceLine) ?? "");
             return scrubbed;
         }
