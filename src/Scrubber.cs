@@ -211,7 +211,7 @@ namespace TALNENIX.Monitor
             // Groups are the digit blocks of the run; separators between them are kept unless a
             // window covering them is redacted.
             var groups = DigitGroup.Matches(run).Cast<Match>().ToList();
-            var out_ = new StringBuilder();
+            var result = new StringBuilder();
             int last = 0, i = 0;
             while (i < groups.Count)
             {
@@ -231,14 +231,14 @@ namespace TALNENIX.Monitor
                 {
                     // Text from the previous redaction up to the window's first group is copied,
                     // then the whole window, separators included, becomes one marker.
-                    out_.Append(run, last, groups[i].Index - last).Append(Redacted);
+                    result.Append(run, last, groups[i].Index - last).Append(Redacted);
                     last = groups[found].Index + groups[found].Length;
                     i = found + 1;
                 }
                 else i++;
             }
-            out_.Append(run, last, run.Length - last);
-            return out_.ToString();
+            result.Append(run, last, run.Length - last);
+            return result.ToString();
         }
 
         private static bool Luhn(string digits)
