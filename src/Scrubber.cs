@@ -428,8 +428,8 @@ namespace TALNENIX.Monitor
                     // returned at any depth and only collections are cut.
                     if (depth > MaxDepth) return Truncated;
                     return IsPairSequence(type)
-                        ? Dictionary((IEnumerable) value, depth)
-                        : List((IEnumerable) value, depth);
+                        ? WalkMap((IEnumerable) value, depth)
+                        : WalkList((IEnumerable) value, depth);
                 }
                 catch (Exception)
                 {
@@ -528,7 +528,7 @@ namespace TALNENIX.Monitor
             /// Reads a map up to the element cap. Keys are clipped and checked for sensitivity;
             /// a sensitive key's value is redacted without being walked.
             /// </summary>
-            private object? Dictionary(IEnumerable source, int depth)
+            private object? WalkMap(IEnumerable source, int depth)
             {
                 var map = new Dictionary<string, object?>();
 
@@ -569,7 +569,7 @@ namespace TALNENIX.Monitor
                 return map;
             }
 
-            private object? List(IEnumerable source, int depth)
+            private object? WalkList(IEnumerable source, int depth)
             {
                 var list = new List<object?>();
 
