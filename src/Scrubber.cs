@@ -49,7 +49,7 @@ namespace TALNENIX.Monitor
         /// </summary>
         public static TalnenixEvent Scrub(TalnenixEvent e)
         {
-            e.Message = EmptyToNull(ScrubClip(e.Message, 8192));
+            e.Message = EmptyToNull(ScrubClip(e.Message, EventBuilder.MaxMessage));
             e.Release = ScrubClip(e.Release, 200);
 
             if (e.Exception is { } ex)
@@ -86,7 +86,7 @@ namespace TALNENIX.Monitor
         private static void ScrubException(TalnenixException ex)
         {
             ex.Type = EmptyToNull(ScrubClip(ex.Type, 200)) ?? "Exception";
-            ex.Message = EmptyToNull(ScrubClip(ex.Message, 8192));
+            ex.Message = EmptyToNull(ScrubClip(ex.Message, EventBuilder.MaxMessage));
             foreach (var frame in ex.Frames)
             {
                 frame.Function = ScrubClip(frame.Function, MaxSourceLine);
@@ -102,8 +102,8 @@ namespace TALNENIX.Monitor
         {
             if (lines is null) return null;
 
-            var scrubbed = new List<string>(Math.Min(lines.Count, 5));
-            foreach (var line in keepLast ? lines.TakeLast(5) : lines.Take(5))
+            var scrubbed = new List<string>(Math.Min(lines.Count, SourceContext.Lines));
+            foreach (var line in keepLast ? lines.TakeLast(SourceContext.Lines) : lines.Take(SourceContext.Lines))
                 scrubbed.Add(ScrubClip(line, MaxSourceLine) ?? "");
             return scrubbed;
         }
