@@ -679,7 +679,7 @@ namespace TALNENIX.Monitor
             {
                 key = value = null;
 
-                if (item is System.Collections.DictionaryEntry pair)
+                if (item is DictionaryEntry pair)
                 {
                     key = pair.Key;
                     value = pair.Value;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
-using TALNENIX.Monitor;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -110,8 +109,8 @@ public static class ServiceCollectionExtensions
     {
         try
         {
-            var informational = System.Reflection.Assembly.GetEntryAssembly()
-                ?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            var informational = Assembly.GetEntryAssembly()
+                ?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion;
 
             if (string.IsNullOrWhiteSpace(informational)) return null;
